@@ -23,9 +23,9 @@ pgrep -x cupsd >/dev/null || cupsd
 lpstat -p PDF >/dev/null 2>&1 || lpadmin -p PDF -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
 lpadmin -d PDF
 
-[ -f $estado/pid ] && kill "$(cat $estado/pid)" 2>/dev/null || true
+while pkill -f "$estado/bin/Sitio.dll"; do sleep 1; done
 dotnet build -v q -nologo "$aqui/Sitio/Sitio.csproj" -o $estado/bin >/dev/null
 (cd $aqui/Sitio && OBVEVO_SITIO_DATOS=$estado/datos.json Kestrel__Certificates__Default__Path=$estado/sitio.pfx \
-  nohup dotnet $estado/bin/Sitio.dll --urls https://127.0.0.1:443 > $estado/sitio.log 2>&1 & echo $! > $estado/pid)
+  nohup dotnet $estado/bin/Sitio.dll --urls https://127.0.0.1:443 > $estado/sitio.log 2>&1 &)
 for i in $(seq 60); do curl -sf https://www.obvevo.com/sistema/indexinh-nueva.php >/dev/null && exit 0; sleep 1; done
 echo "el sitio de prueba no responde" >&2; cat $estado/sitio.log >&2; exit 1
