@@ -23,6 +23,15 @@ pgrep -x cupsd >/dev/null || cupsd
 lpstat -p PDF >/dev/null 2>&1 || lpadmin -p PDF -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
 lpadmin -d PDF
 
+# The update feed: a release 1.0.1 of the program, newer than the one that tests say is installed.
+feed=$aqui/Sitio/wwwroot/sistema/descargas/obvevo-v2
+mkdir -p $feed $estado/paquete/lib
+printf '<?xml version="1.0"?><package><metadata><id>ObveVo</id><version>1.0.1</version><authors>ObveVo</authors><description>ObveVo</description><mainExe>ObveVo.exe</mainExe></metadata></package>' > $estado/paquete/ObveVo.nuspec
+rm -f $feed/ObveVo-1.0.1-full.nupkg; (cd $estado/paquete && zip -qr $feed/ObveVo-1.0.1-full.nupkg .)
+for canal in win linux osx; do
+  echo "{\"Assets\":[{\"PackageId\":\"ObveVo\",\"Version\":\"1.0.1\",\"Type\":\"Full\",\"FileName\":\"ObveVo-1.0.1-full.nupkg\",\"SHA1\":\"$(sha1sum < $feed/ObveVo-1.0.1-full.nupkg | cut -c1-40 | tr a-f A-F)\",\"SHA256\":\"$(sha256sum < $feed/ObveVo-1.0.1-full.nupkg | cut -c1-64 | tr a-f A-F)\",\"Size\":$(stat -c %s $feed/ObveVo-1.0.1-full.nupkg)}]}" > $feed/releases.$canal.json
+done
+
 while pkill -f "$estado/bin/Sitio.dll"; do sleep 1; done
 dotnet build -v q -nologo "$aqui/Sitio/Sitio.csproj" -o $estado/bin >/dev/null
 (cd $aqui/Sitio && OBVEVO_SITIO_DATOS=$estado/datos.json Kestrel__Certificates__Default__Path=$estado/sitio.pfx \

@@ -249,6 +249,26 @@ namespace ObveVo.Tests
         }
 
         [Fact]
+        public void Actualizacion_DescargaLaVersionNuevaDelFeedYLaDejaLista()
+        {
+            // Velopack's test locator stands for an installed 1.0.0, its updater is /bin/true; the site stand-in serves 1.0.1.
+            string paquetes = Path.Combine(Path.GetTempPath(), "obvevo-paquetes-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(paquetes);
+            try
+            {
+                Velopack.VelopackApp.Build().SetLocator(new Velopack.Locators.TestVelopackLocator("ObveVo", "1.0.0", paquetes, paquetes, paquetes, "/bin/true", null, null, null, null)).Run();
+            }
+            catch (DllNotFoundException)
+            {
+                // Its last step sets the taskbar id through Windows's shell32; the locator is set before it.
+            }
+            long inicio = FinLog;
+            EnVentana(async (ventana, navegador) => await Esperar(() => LogDesde(inicio).Contains("Actualizador: versión 1.0.1 lista")));
+            Assert.Contains("Actualizador: versión instalada 1.0.0", LogDesde(inicio));
+            Assert.True(File.Exists(Path.Combine(paquetes, "ObveVo-1.0.1-full.nupkg")));
+        }
+
+        [Fact]
         public void Credenciales_IdaYVueltaYArchivoDanado()
         {
             CredencialesGuardadas.Guardar(" ana ", "clave");
