@@ -44,7 +44,11 @@ namespace ObveVo
                         }
                         string cuerpo = (opciones.Juego.Length > 0 ? opciones.Juego + "\n" : "") + texto;
                         SizeF medida = e.Graphics.MeasureString(cuerpo, letra, ancho - 10);
-                        e.Graphics.DrawString(cuerpo, letra, Brushes.Black, new RectangleF(5, y, ancho - 10, medida.Height));
+                        // Sin recorte: el alto medido, tras el logo, puede quedar justo por debajo del que pide la última línea.
+                        using (StringFormat formato = new StringFormat(StringFormatFlags.NoClip))
+                        {
+                            e.Graphics.DrawString(cuerpo, letra, Brushes.Black, new RectangleF(5, y, ancho - 10, medida.Height), formato);
+                        }
                         y += medida.Height + 5;
                         if (opciones.CodigoBarras == "si")
                         {

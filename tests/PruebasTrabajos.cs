@@ -197,6 +197,32 @@ namespace ObveVo.Tests
                 await Task.Delay(300);
                 Assert.Equal(antes, Texto(navegador, "Scripts").Length);
             });
+
+            // A machine that the site doesn't know gets {"ok":0}: nothing is filled or stored.
+            string datos = "/var/tmp/obvevo-sitio/datos.json";
+            string original = File.ReadAllText(datos);
+            File.WriteAllText(datos, "{ \"usuarios\": { \"demo\": \"demo123\" }, \"equipos\": {} }");
+            try
+            {
+                File.Delete(Credenciales);
+                long inicio = FinLog;
+                EnVentana(async (ventana, navegador) => await Esperar(() => LogDesde(inicio).Contains("no hay datos para este equipo")));
+                Assert.Null(CredencialesGuardadas.Leer());
+            }
+            finally
+            {
+                File.WriteAllText(datos, original);
+            }
+        }
+
+        // The text of the newest PDF that cups-pdf wrote, by pdftotext.
+        private static string TextoDelPdf(string carpeta)
+        {
+            string pdf = new DirectoryInfo(carpeta).GetFiles("*.pdf").OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+            using (var proceso = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", "\"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                return proceso.StandardOutput.ReadToEnd();
+            }
         }
 
         [Fact]
@@ -212,6 +238,13 @@ namespace ObveVo.Tests
                 Enviar(navegador, Newtonsoft.Json.JsonConvert.SerializeObject(new { head = "imprimirV2", body = cuerpo }));
                 await Esperar(() => LogDesde(inicio).Contains("Ticket impreso"));
                 await Esperar(() => Directory.GetFiles(carpetaPdf).Length > antes);
+                await Esperar(() => TextoDelPdf(carpetaPdf).Contains("Juego 1\nTicket de prueba"));
+
+                // Missing options keep their defaults: the text alone is printed.
+                inicio = FinLog;
+                Enviar(navegador, Newtonsoft.Json.JsonConvert.SerializeObject(new { head = "imprimirV2", body = "{\"Texto\":\"Solo texto\"}" }));
+                await Esperar(() => LogDesde(inicio).Contains("Ticket impreso"));
+                await Esperar(() => Directory.GetFiles(carpetaPdf).Length > antes + 1);
 
                 // A bad body is logged and the program goes on.
                 Enviar(navegador, "{\"head\":\"imprimirV2\",\"body\":\"no es json\"}");
