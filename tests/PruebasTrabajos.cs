@@ -201,7 +201,9 @@ namespace ObveVo.Tests
             // A machine that the site doesn't know gets {"ok":0}: nothing is filled or stored.
             string datos = "/var/tmp/obvevo-sitio/datos.json";
             string original = File.ReadAllText(datos);
-            File.WriteAllText(datos, "{ \"usuarios\": { \"demo\": \"demo123\" }, \"equipos\": {} }");
+            var sinEquipos = Newtonsoft.Json.Linq.JObject.Parse(original);
+            sinEquipos["equipos"] = new Newtonsoft.Json.Linq.JObject();
+            File.WriteAllText(datos, sinEquipos.ToString());
             try
             {
                 File.Delete(Credenciales);
