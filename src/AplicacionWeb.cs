@@ -63,7 +63,7 @@ namespace ObveVo
         /// Runs once when the form loads. Failures while preparing the engine are caught here,
         /// logged and shown to the user, and the form is closed because no page could be displayed.
         /// </summary>
-        private async void Form1_Load(object sender, EventArgs e)
+        private async void AplicacionWeb_Load(object sender, EventArgs e)
         {
             // Started before the engine setup, so update checks begin even when the engine later
             // fails and the form closes.
@@ -94,7 +94,7 @@ namespace ObveVo
             // si falta, se descarga e instala para no dejar al usuario con una ventana vacía.
             if (!await InstaladorWebView2.AsegurarAsync())
             {
-                // Thrown so that the catch in Form1_Load shows the error and closes the window.
+                // Thrown so that the catch in AplicacionWeb_Load shows the error and closes the window.
                 throw new InvalidOperationException(
                     "No se pudo instalar 'Microsoft Edge WebView2 Runtime' automáticamente.");
             }
@@ -318,16 +318,16 @@ namespace ObveVo
 
             // Leer el número del disco puede tardar unos segundos: se hace fuera de la
             // ventana de la aplicación para que no se vea trabada mientras tanto.
-            string logicalDisk = await System.Threading.Tasks.Task.Run(() => LeerSerialDisco("C"));
+            string serial = await System.Threading.Tasks.Task.Run(() => LeerSerialDisco("C"));
 
             // Solo se guarda el resultado válido; si no se pudo leer, en la próxima
             // consulta se vuelve a intentar.
-            if (logicalDisk.Length > 0)
+            if (serial.Length > 0)
             {
-                serialDisco = logicalDisk;
+                serialDisco = serial;
             }
 
-            return logicalDisk;
+            return serial;
         }
 
         /// <summary>Lee el número serial de volumen del disco indicado. "" si no se puede.</summary>
@@ -450,8 +450,8 @@ namespace ObveVo
             try
             {
                 // Si el disco no se puede identificar no se hace la consulta.
-                string rawSerial = await ObtenerSerialDiscoAsync();
-                if (rawSerial.Length == 0)
+                string serial = await ObtenerSerialDiscoAsync();
+                if (serial.Length == 0)
                 {
                     return null;
                 }
@@ -464,7 +464,7 @@ namespace ObveVo
                     peticion.Headers.UserAgent.ParseAdd(ConfiguracionApp.MarcaAgente + "/1.0");
                     peticion.Content = new FormUrlEncodedContent(new[]
                         {
-                            new System.Collections.Generic.KeyValuePair<string, string>("serial", rawSerial)
+                            new System.Collections.Generic.KeyValuePair<string, string>("serial", serial)
                         });
 
                     using (HttpResponseMessage respuesta = await ClienteHttp.SendAsync(peticion))
@@ -525,7 +525,7 @@ namespace ObveVo
 
         /// <summary>
         /// Designer layout: the browser fills the whole client area and the window opens maximized.
-        /// Load is wired to Form1_Load here, and that handler starts everything else.
+        /// Load is wired to AplicacionWeb_Load here, and that handler starts everything else.
         /// </summary>
         private void InitializeComponent()
         {
@@ -557,7 +557,7 @@ namespace ObveVo
             Name = "AplicacionWeb";
             Text = "ObveVo";
             WindowState = FormWindowState.Maximized;
-            Load += Form1_Load;
+            Load += AplicacionWeb_Load;
             ((System.ComponentModel.ISupportInitialize)Navegador).EndInit();
             ResumeLayout(false);
         }
