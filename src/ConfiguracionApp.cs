@@ -43,7 +43,7 @@ namespace ObveVo
         public const string VersionProtocolo = "1.0";
 
         // Indica a Velopack de dónde se descargan las actualizaciones de la aplicación.
-        public const string UrlActualizaciones = "https://www.obvevo.com/sistema/descargas/obvevo-v2/";
+        public const string UrlActualizaciones = UrlBase + "/sistema/descargas/obvevo-v2/";
 
         /// <summary>
         /// Cada cuántas horas busca actualizaciones mientras la aplicación está abierta
